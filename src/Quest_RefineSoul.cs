@@ -91,10 +91,10 @@ namespace XmdsCommonQuest.Quest
                         }
                     case RefineState.GetReady:
                         {
-                            XmdsItemProperties f = mRefineItem.Info.Properties as XmdsItemProperties;
-                            if (f.RefineSuccessEffect != null)
+                            XmdsItemProperties pp = mRefineItem.Info.Properties as XmdsItemProperties;
+                            if (pp.RefineSuccessEffect != null)
                             {
-                                UnitEffectEvent ef = new UnitEffectEvent(mRefineItem.ID, f.RefineSuccessEffect);
+                                UnitEffectEvent ef = new UnitEffectEvent(mRefineItem.ID, pp.RefineSuccessEffect);
                                 mRefineItem.Parent.queueObjectEvent(mRefineItem, ef, false);
                             }
                             // Clearing the targets makes Player_OnAttack reject every later kill,
